@@ -58,7 +58,7 @@ namespace NDownloaderSetup
 
             Label lblSub = new Label()
             {
-                Text = "Install N Downloader (v1.0.8) on your Windows PC.\nIncludes bundled FFmpeg & Java runtime.",
+                Text = "Install N Downloader (v1.0.8) on your Windows PC.\nIncludes bundled FFmpeg && Java runtime.",
                 Font = new Font("Segoe UI", 9.5f),
                 ForeColor = Color.FromArgb(170, 180, 195),
                 AutoSize = true,
@@ -68,7 +68,7 @@ namespace NDownloaderSetup
 
             chkDesktop = new CheckBox()
             {
-                Text = "Create Desktop & Start Menu shortcuts",
+                Text = "Create Desktop && Start Menu shortcuts",
                 Checked = true,
                 AutoSize = true,
                 ForeColor = Color.White,
