@@ -26,6 +26,7 @@ namespace NDownloaderSetup
         private Label lblStatus;
         private CheckBox chkDesktop;
         private CheckBox chkLaunch;
+        private EventHandler installHandler;
 
         public SetupForm()
         {
@@ -121,10 +122,11 @@ namespace NDownloaderSetup
                 Cursor = Cursors.Hand
             };
             btnInstall.FlatAppearance.BorderSize = 0;
-            btnInstall.Click += async (s, e) =>
+            installHandler = async (s, e) =>
             {
                 await RunInstallAsync();
             };
+            btnInstall.Click += installHandler;
             this.Controls.Add(btnInstall);
         }
 
@@ -222,7 +224,7 @@ namespace NDownloaderSetup
                 progress.Value = 100;
                 lblStatus.Text = "Installation complete!";
                 btnInstall.Text = "Finish";
-                btnInstall.Click -= async (s, e) => { await RunInstallAsync(); };
+                btnInstall.Click -= installHandler;
 
                 // The executable name is fixed here and extraction never confirms it was in the
                 // archive, so the launch is skipped when the file is absent rather than letting
