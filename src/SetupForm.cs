@@ -282,7 +282,7 @@ namespace NDownloaderSetup
         {
             try
             {
-                using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
                     @"Software\Microsoft\Windows\CurrentVersion\Uninstall\NDownloader"))
                 {
                     key.SetValue("DisplayName", "N Downloader");
